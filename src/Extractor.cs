@@ -13,6 +13,18 @@ using System.Threading;
 
 namespace GarbeTro
 {
+    /// <summary>
+    /// Hands the extractor the path of each part (LocalParts beside the EXE, WebParts from the
+    /// mirrors): WaitPart blocks until part p is ready, PartRead and PartExtracted tell when its
+    /// blobs are all read and all its files written.
+    /// </summary>
+    public interface IPartSource
+    {
+        string WaitPart(int p, CancellationToken ct);
+        void PartRead(int p);
+        void PartExtracted(int p);
+    }
+
     public sealed class Extractor
     {
         /// <summary>

@@ -27,7 +27,11 @@ namespace GarbeTro
         public const string UninstKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\LCHARDEP2";
         public const string LauncherExe = "HL2.exe";
         public const string UninstallExe = "uninstall.exe";
-        public static readonly string[] Mirrors = new[] {
+        /// <summary>
+        /// The environment variable GARBETRO_MIRRORS, base URLs split by ';', replaces the shipped
+        /// mirrors, so a run can point them at a server on this machine.
+        /// </summary>
+        public static readonly string[] Mirrors = Environment.GetEnvironmentVariable("GARBETRO_MIRRORS")?.Split(';') ?? new[] {
             "https://cdn.example/",
             "http://203.0.113.10/lc_setup/ep2/",
         };
