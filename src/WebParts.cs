@@ -147,7 +147,7 @@ namespace GarbeTro
             string part = Path.Combine(_tmp, nm + ".download");
             string fin = Path.Combine(_tmp, nm);
             byte[] buf = new byte[256 * 1024];
-            int attempt = 0;
+            int attempt = 0, bad = 0; // bad: скачано целиком, но размер или заголовок неверны
             for (;;)
             {
                 _ct.ThrowIfCancellationRequested();
@@ -180,7 +180,7 @@ namespace GarbeTro
                                     lock (_lock) _got[p] = have;
                                     if (_ct.IsCancellationRequested) throw new OperationCanceledException(_ct);
                                     if (!_run.IsSet) break; // пауза: обрыв, дальше ждём в начале цикла
-                                    attempt = 0; // успешное чтение сбрасывает счётчик попыток
+                                    attempt = 0; // успешное чтение сбрасывает счётчик сетевых попыток, но не bad
                                 }
                             }
                         }
@@ -198,7 +198,8 @@ namespace GarbeTro
                 if (new FileInfo(part).Length != size || !HeaderOk(part, p))
                 {
                     File.Delete(part);
-                    if (++attempt > 8) throw new NetException(nm + " (bad data)", null);
+                    attempt++; // следующая попытка идёт на следующее зеркало
+                    if (++bad > 8) throw new NetException(nm + " (bad data)", null);
                     continue;
                 }
                 if (File.Exists(fin)) File.Delete(fin);

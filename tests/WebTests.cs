@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using GarbeTro;
 using Xunit;
 
@@ -64,6 +65,32 @@ namespace GarbeTro.Tests
             }
             Assert.False(File.Exists(Pack.At(dst, "a.txt")));
             Assert.Equal("second", File.ReadAllText(Pack.At(dst, "b.txt")));
+        }
+
+        // A mirror that serves the part at its full size but with a wrong header: nine bad downloads, then NetException.
+        [Fact]
+        public void MirrorWithBadHeaderGivesNetException()
+        {
+            string exe = Pack.NewDir(), web = Pack.NewDir(), dst = Pack.NewDir();
+            var ix = Pack.Make(exe, 1, ("a.txt", "bad header", 0, 1));
+            Directory.CreateDirectory(Path.Combine(web, Set8));
+            byte[] b = File.ReadAllBytes(Path.Combine(exe, Pack.Name(1)));
+            b[0] = (byte)'X';
+            File.WriteAllBytes(Path.Combine(web, Set8, Pack.Name(1)), b);
+            File.Delete(Path.Combine(exe, Pack.Name(1)));
+            using (var cts = new CancellationTokenSource())
+            using (var m = new Mirror(web))
+            {
+                var ex = new Extractor();
+                var src = new WebParts(ix, exe, Path.Combine(dst, "_garbetro"), new[] { m.Url }, ex.RunEvent, new HashSet<int>());
+                src.Start(cts.Token);
+                var run = Task.Run(() => ex.Run(ix, src, dst, cts.Token, new HashSet<int>()));
+                bool ended = ((IAsyncResult)run).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(60));
+                cts.Cancel();
+                Assert.True(ended);
+                var e = Assert.IsType<NetException>(run.Exception.InnerException);
+                Assert.Equal(Pack.Name(1) + " (bad data)", e.Message);
+            }
         }
     }
 
