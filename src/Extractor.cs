@@ -80,7 +80,7 @@ namespace GarbeTro
         void Reader(PackIndex ix, HashSet<int> skip, CancellationToken ct)
         {
             var list = ix.Files.Where(f => !skip.Contains(f.Part)).OrderBy(f => f.Part).ThenBy(f => f.Offset).ToList();
-            FileStream pk = null; int pkPart = 0;
+            FileStream pk = null; int pkPart = 0; bool readAll = false;
             try
             {
             foreach (var f in list)
@@ -109,8 +109,9 @@ namespace GarbeTro
                     _budget += blob.Length; _q.Enqueue(new Item { F = f, Blob = blob }); Monitor.Pulse(_lock);
                 }
             }
+            readAll = true; // an exception above leaves the last part unreported
             }
-            finally { if (pk != null) { pk.Dispose(); if (Error == null && !ct.IsCancellationRequested) _src.PartRead(pkPart); } }
+            finally { if (pk != null) { pk.Dispose(); if (readAll && Error == null && !ct.IsCancellationRequested) _src.PartRead(pkPart); } }
         }
 
         static string Under(string baseDir, string rel)

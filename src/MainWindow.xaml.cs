@@ -36,9 +36,10 @@ namespace GarbeTro
         /// <summary>
         /// _running is set only while a run is in progress, and OnClosing and Cancel_Click check
         /// it. _createdDir records whether the target folder was absent before the install, so
-        /// cancelling may delete it.
+        /// cancelling may delete it. _closeAfterRun is set when the user confirms exit during a
+        /// run, so Install_Click closes the window after its cleanup.
         /// </summary>
-        bool _running, _finished, _createdDir;
+        bool _running, _finished, _createdDir, _closeAfterRun;
         /// <summary>
         /// True when at least one part beside the EXE is missing or wrong, so parts come from
         /// mirrors; it changes the space estimate and the progress text.
@@ -175,12 +176,14 @@ namespace GarbeTro
         protected override void OnClosing(CancelEventArgs e)
         {
             // Closing during a run needs confirmation. On yes, the pause is cleared and the token
-            // cancelled, so the awaiting Install_Click goes down its cancellation path.
+            // cancelled, so the awaiting Install_Click goes down its cancellation path; the window
+            // stays open until that cleanup has run, and Install_Click then closes it.
             if (_running)
             {
                 if (MessageBox.Show(this, L.S("mExitQ"), Title, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 { e.Cancel = true; return; }
                 _ex.Paused = false; _cts.Cancel();
+                if (_running) { _closeAfterRun = true; e.Cancel = true; return; }
             }
             base.OnClosing(e);
         }
@@ -284,6 +287,7 @@ namespace GarbeTro
                 // Leave the directory exactly as it was before we started.
                 CleanupAfterCancel(dst);
                 if (!_createdDir) { try { Directory.Delete(tmp, true); } catch { } }
+                if (_closeAfterRun) { Close(); return; }
                 if (!IsLoaded) return;
                 Show(1);            // back to the start screen, not "done"
                 RefreshPath();

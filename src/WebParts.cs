@@ -147,7 +147,7 @@ namespace GarbeTro
             string part = Path.Combine(_tmp, nm + ".download");
             string fin = Path.Combine(_tmp, nm);
             byte[] buf = new byte[256 * 1024];
-            int attempt = 0, bad = 0; // bad: скачано целиком, но размер или заголовок неверны
+            int attempt = 0, bad = 0; // bad: проход не дал новых байт, или скачано целиком, но размер или заголовок неверны
             for (;;)
             {
                 _ct.ThrowIfCancellationRequested();
@@ -155,6 +155,7 @@ namespace GarbeTro
                 long have = File.Exists(part) ? new FileInfo(part).Length : 0;
                 if (have > size) { File.Delete(part); have = 0; }
                 lock (_lock) _got[p] = have;
+                long from = have; // длина до прохода: поток, не давший новых байт, считается как bad
                 if (have < size)
                 {
                     string url = _mirrors[attempt % _mirrors.Length] + _set8 + "/" + nm;
@@ -184,7 +185,8 @@ namespace GarbeTro
                                 }
                             }
                         }
-                        continue; // проверяем размер и повторяем, если зеркало оборвало поток
+                        // повторяем, если зеркало оборвало поток, но файл вырос; иначе ниже это bad
+                        if (have > from || !_run.IsSet) continue;
                     }
                     catch (OperationCanceledException) { throw; }
                     catch (Exception ex)

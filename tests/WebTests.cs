@@ -67,15 +67,18 @@ namespace GarbeTro.Tests
             Assert.Equal("second", File.ReadAllText(Pack.At(dst, "b.txt")));
         }
 
-        // A mirror that serves the part at its full size but with a wrong header: nine bad downloads, then NetException.
-        [Fact]
-        public void MirrorWithBadHeaderGivesNetException()
+        // A mirror that serves the part at its full size but with a wrong header, or whose stream always ends a byte
+        // short (its ranged request then gets nothing new): nine bad downloads, then NetException.
+        [Theory]
+        [InlineData("bad header")]
+        [InlineData("short stream")]
+        public void BadMirrorGivesNetException(string fault)
         {
             string exe = Pack.NewDir(), web = Pack.NewDir(), dst = Pack.NewDir();
-            var ix = Pack.Make(exe, 1, ("a.txt", "bad header", 0, 1));
+            var ix = Pack.Make(exe, 1, ("a.txt", fault, 0, 1));
             Directory.CreateDirectory(Path.Combine(web, Set8));
             byte[] b = File.ReadAllBytes(Path.Combine(exe, Pack.Name(1)));
-            b[0] = (byte)'X';
+            if (fault == "bad header") b[0] = (byte)'X'; else b = b.Take(b.Length - 1).ToArray();
             File.WriteAllBytes(Path.Combine(web, Set8, Pack.Name(1)), b);
             File.Delete(Path.Combine(exe, Pack.Name(1)));
             using (var cts = new CancellationTokenSource())
