@@ -84,7 +84,7 @@ namespace GarbeTro
             cDesk.Content = L.S("cbDesk");
             cStart.Content = L.S("cbStart");
             bInstall.Content = L.S("install");
-            rFoot1.Text = L.F("foot1", "1.0");
+            rFoot1.Text = L.F("foot1", Cfg.Version);
             rFoot2.Text = L.S("foot2");
 
             tInstalling.Text = L.S("installing");
@@ -125,10 +125,10 @@ namespace GarbeTro
         }
 
         /// <summary>
-        /// Unpacked total plus a fixed 4,404,019,200 bytes when downloading; the same figure feeds
-        /// the colour warning in RefreshPath and the space check in Install_Click.
+        /// Unpacked total plus Cfg.TempBytes (4,404,019,200 bytes) when downloading; the same
+        /// figure feeds the colour warning in RefreshPath and the space check in Install_Click.
         /// </summary>
-        long NeedBytes() => _ix.TotalRaw + (_web ? 4404019200L : 0);
+        long NeedBytes() => _ix.TotalRaw + (_web ? Cfg.TempBytes : 0);
 
         // ------------------------------------------------ step visibility
         void Show(int step)
@@ -435,7 +435,7 @@ namespace GarbeTro
         {
             // Starts the game executable with the install folder as its working directory; the
             // installer closes only if the start succeeds.
-            string exe = Path.Combine(_dst, "HL2.exe");
+            string exe = Path.Combine(_dst, Cfg.LauncherExe);
             try
             {
                 Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = _dst, UseShellExecute = true });

@@ -79,7 +79,7 @@ namespace GarbeTro
             catch { }
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
         }
-        public static string DefaultInstallDir() { return Path.Combine(DownloadsDir(), "LastChaos HARD EP2"); }
+        public static string DefaultInstallDir() { return Path.Combine(DownloadsDir(), Cfg.FolderName); }
 
         /// <summary>
         /// Converts to gibibytes with one decimal and a dot in every culture, e.g. 1610612736 →
@@ -108,7 +108,7 @@ namespace GarbeTro
             string root = Path.GetPathRoot(p);
             return string.Equals(p, root, StringComparison.OrdinalIgnoreCase);
         }
-        public static bool HasGame(string dir) { return File.Exists(Path.Combine(dir, "Bin", "Nksp.exe")) || File.Exists(Path.Combine(dir, "HL2.exe")); }
+        public static bool HasGame(string dir) { return File.Exists(Path.Combine(dir, "Bin", "Nksp.exe")) || File.Exists(Path.Combine(dir, Cfg.LauncherExe)); }
         // A picked non-empty folder without a game that isn't named <Cfg.FolderName> → install into <dir>\<Cfg.FolderName>.
         public static string Normalize(string picked)
         {
@@ -160,8 +160,8 @@ namespace GarbeTro
             finally { Marshal.FinalReleaseComObject(l); }
         }
 
-        public static string DesktopLnk() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "LC HARD EP2.lnk"); }
-        public static string StartDir() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "LC HARD EP2"); }
+        public static string DesktopLnk() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Cfg.AppName + ".lnk"); }
+        public static string StartDir() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), Cfg.AppName); }
 
         /// <summary>
         /// Finish clears this list first, so afterwards it holds only that run's failures, one
@@ -204,10 +204,10 @@ namespace GarbeTro
             Step("registry", () => {
                 using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Cfg.UninstKey))
                 {
-                    k.SetValue("DisplayName", Cfg.AppName); k.SetValue("DisplayIcon", launcher + ",0"); k.SetValue("DisplayVersion", "1.0");
+                    k.SetValue("DisplayName", Cfg.AppName); k.SetValue("DisplayIcon", launcher + ",0"); k.SetValue("DisplayVersion", Cfg.Version);
                     k.SetValue("Publisher", Cfg.AppName); k.SetValue("InstallLocation", dir);
                     k.SetValue("UninstallString", "\"" + uninst + "\" /uninstall");
-                    k.SetValue("URLInfoAbout", "https://game.example/");
+                    k.SetValue("URLInfoAbout", Cfg.UrlWeb);
                     // EstimatedSize is in kilobytes: a TotalRaw of 2147483648 bytes is stored as
                     // 2097152.
                     k.SetValue("EstimatedSize", (int)(ix.TotalRaw / 1024), Microsoft.Win32.RegistryValueKind.DWord);

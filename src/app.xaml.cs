@@ -115,7 +115,7 @@ namespace GarbeTro
         {
             try
             {
-                using (var k = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\LCHARDEP2"))
+                using (var k = Registry.CurrentUser.OpenSubKey(Cfg.UninstKey))
                 {
                     string lg = k?.GetValue("Language") as string;
                     int il = Array.IndexOf(L.Codes, lg);
@@ -128,14 +128,14 @@ namespace GarbeTro
             {
                 try
                 {
-                    using (var k = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\LCHARDEP2"))
+                    using (var k = Registry.CurrentUser.OpenSubKey(Cfg.UninstKey))
                         dir = k?.GetValue("InstallLocation") as string;
                 }
                 catch { dir = null; }
             }
             if (string.IsNullOrEmpty(dir) || !Sys.HasGame(dir))
             {
-                try { Registry.CurrentUser.DeleteSubKeyTree("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\LCHARDEP2", false); } catch { }
+                try { Registry.CurrentUser.DeleteSubKeyTree(Cfg.UninstKey, false); } catch { }
                 MessageBox.Show(L.S("uDone"), L.S("uTitle"), MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
