@@ -38,9 +38,9 @@ namespace GarbeTro
         IPartSource _src;
         public volatile string Current = "";
         public volatile Exception Error;
-        readonly System.Threading.ManualResetEventSlim _run = new System.Threading.ManualResetEventSlim(true);
+        readonly ManualResetEventSlim _run = new ManualResetEventSlim(true);
         public bool Paused { get => !_run.IsSet; set { if (value) _run.Reset(); else _run.Set(); } }
-        public System.Threading.ManualResetEventSlim RunEvent { get { return _run; } }
+        public ManualResetEventSlim RunEvent { get { return _run; } }
 
         public void Run(PackIndex ix, string srcDir, string dstDir, CancellationToken ct)
         {
@@ -65,7 +65,7 @@ namespace GarbeTro
             // The worker count is processors minus one, clamped to 2..6: 8 cores give 6 workers, 2
             // cores give 2.
             int nw = Math.Max(2, Math.Min(6, Environment.ProcessorCount - 1));
-            var workers = new System.Collections.Generic.List<Thread>();
+            var workers = new List<Thread>();
             for (int i = 0; i < nw; i++) { var t = new Thread(() => Worker(ix, dstDir, ct)) { IsBackground = true, Name = "zb-inflate" }; t.Start(); workers.Add(t); }
             try { Reader(ix, skip, ct); }
             catch (Exception ex) { if (Error == null && !(ex is OperationCanceledException)) Error = ex; }

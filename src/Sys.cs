@@ -151,11 +151,11 @@ namespace GarbeTro
         public static void Shortcut(string lnk, string target, string workDir, string icon, string desc, string args = "")
         {
             Directory.CreateDirectory(Path.GetDirectoryName(lnk));
-            var l = (IShellLinkW)(object)new ShellLinkCls();
+            var l = (IShellLinkW)new ShellLinkCls();
             try
             {
                 l.SetPath(target); l.SetArguments(args ?? ""); l.SetWorkingDirectory(workDir); l.SetIconLocation(icon, 0); l.SetDescription(desc);
-                ((IPersistFile)(object)l).Save(lnk, true);
+                ((IPersistFile)l).Save(lnk, true);
             }
             finally { Marshal.FinalReleaseComObject(l); }
         }

@@ -47,10 +47,10 @@ namespace GarbeTro
         }
 
         int _consumer = 1, _next = 1;
-        readonly System.Collections.Generic.HashSet<int> _skip;
+        readonly HashSet<int> _skip;
 
         public WebParts(PackIndex ix, string exeDir, string tmpDir, string[] mirrors, ManualResetEventSlim run,
-            System.Collections.Generic.HashSet<int> skip)
+            HashSet<int> skip)
         {
             _ix = ix; _exeDir = exeDir; _tmp = tmpDir; _mirrors = mirrors; _run = run; _skip = skip;
             _set8 = BitConverter.ToString(ix.SetId).Replace("-", "").ToLowerInvariant().Substring(0, 8);
@@ -94,7 +94,7 @@ namespace GarbeTro
                     byte[] h = new byte[32];
                     if (fs.Read(h, 0, 32) != 32) return false;
                     return h[0] == 'Z' && h[1] == 'B' && h[2] == 'P' && h[3] == 'K'
-                        && h.Skip(8).Take(16).SequenceEqual(_ix.SetId) && (int)BitConverter.ToUInt32(h, 24) == p;
+                        && h.Skip(8).Take(16).SequenceEqual(_ix.SetId) && BitConverter.ToUInt32(h, 24) == p;
                 }
             }
             catch { return false; }
