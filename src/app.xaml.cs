@@ -32,12 +32,12 @@ namespace GarbeTro
             }
 
             // /finishtest <dir>: провод Finish в обычном процессе (снимок реестра/ярлыков в txt)
-            int fi = Array.FindIndex(e.Args, a => a.Equals("/finishtest", StringComparison.OrdinalIgnoreCase));
-            if (fi >= 0 && fi + 1 < e.Args.Length)
+            int finishIdx = Array.FindIndex(e.Args, a => a.Equals("/finishtest", StringComparison.OrdinalIgnoreCase));
+            if (finishIdx >= 0 && finishIdx + 1 < e.Args.Length)
             {
-                string d2 = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
-                Sys.Finish(e.Args[fi + 1], PackIndex.LoadEmbedded(), true, true);
-                File.WriteAllText(Path.Combine(d2, "garbetro_test.txt"),
+                string exeDir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+                Sys.Finish(e.Args[finishIdx + 1], PackIndex.LoadEmbedded(), true, true);
+                File.WriteAllText(Path.Combine(exeDir, "garbetro_test.txt"),
                     "errors=" + Sys.FinishErrors.Count + "\r\n" + string.Join("\r\n", Sys.FinishErrors) +
                     "\r\ndesktop=" + File.Exists(Sys.DesktopLnk()) + "\r\n");
                 Shutdown();
@@ -45,23 +45,23 @@ namespace GarbeTro
             }
 
             // /extract <to>: тихая распаковка для тестов (из той же папки, где лежит установщик)
-            int xai = Array.FindIndex(e.Args, a => a.Equals("/extract", StringComparison.OrdinalIgnoreCase));
-            if (xai >= 0 && xai + 1 < e.Args.Length)
+            int extractIdx = Array.FindIndex(e.Args, a => a.Equals("/extract", StringComparison.OrdinalIgnoreCase));
+            if (extractIdx >= 0 && extractIdx + 1 < e.Args.Length)
             {
-                string d2 = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+                string exeDir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
                 var sw = Stopwatch.StartNew();
                 string res;
                 try
                 {
                     var ix = PackIndex.LoadEmbedded();
-                    var miss = ix.CheckParts(d2);
-                    string to = e.Args[xai + 1];
+                    var miss = ix.CheckParts(exeDir);
+                    string to = e.Args[extractIdx + 1];
                     if (miss.Count > 0)
                     {
                         var tmp = Path.Combine(to, "_garbetro");
                         var ext = new Extractor();
                         var skip = WebParts.LoadDone(ix, tmp);
-                        var src = new WebParts(ix, d2, tmp, Cfg.Mirrors, ext.RunEvent, skip);
+                        var src = new WebParts(ix, exeDir, tmp, Cfg.Mirrors, ext.RunEvent, skip);
                         src.Start(CancellationToken.None);
                         ext.Run(ix, src, to, CancellationToken.None, skip);
                         try { Directory.Delete(tmp, true); } catch { }
@@ -70,12 +70,12 @@ namespace GarbeTro
                     }
                     else
                     {
-                        new Extractor().Run(ix, d2, to, CancellationToken.None);
+                        new Extractor().Run(ix, exeDir, to, CancellationToken.None);
                         res = "OK files=" + ix.Files.Count + " bytes=" + ix.TotalRaw;
                     }
                 }
                 catch (Exception ex) { res = "ERROR " + ex; }
-                File.WriteAllText(Path.Combine(d2, "garbetro_test.txt"),
+                File.WriteAllText(Path.Combine(exeDir, "garbetro_test.txt"),
                     res + " seconds=" + (int)sw.Elapsed.TotalSeconds + "\r\n");
                 Shutdown();
                 return;
